@@ -1,0 +1,10 @@
+global using System;
+global using System.Collections.Generic;
+global using System.IO;
+global using System.Linq;
+global using System.Net.Http;
+global using System.Threading;
+global using System.Threading.Tasks;
+global using ManicTime;
+global using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+global using Microsoft.Extensions.DependencyInjection;
