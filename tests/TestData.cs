@@ -1,0 +1,33 @@
+using Host;
+
+namespace Plugins.Tests;
+
+/// <summary>A data folder of its own for each test, and a host that has loaded one plug-in from it.</summary>
+public sealed class TestData : IDisposable
+{
+    public TestData()
+    {
+        Directory.CreateDirectory(Dir);
+    }
+
+    public string Dir { get; } = Path.Combine(Path.GetTempPath(), "plugin-tests", Guid.NewGuid().ToString("N"));
+
+    public string File(string name, string text)
+    {
+        var path = Path.Combine(Dir, name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        System.IO.File.WriteAllText(path, text);
+        return path;
+    }
+
+    public PluginHost Host(Type pluginType)
+    {
+        var host = new PluginHost(Dir);
+        host.Load(pluginType.Assembly);
+        return host;
+    }
+
+    public string ContentDir(Type pluginType) => Path.Combine(Dir, "Plugins", pluginType.Assembly.GetName().Name!, "Content");
+
+    public void Dispose() => Directory.Delete(Dir, true);
+}
