@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using WebSocketSharp;
 using WebSocketSharp.Server;
+using ErrorEventArgs = WebSocketSharp.ErrorEventArgs;
 
 namespace Plugins.Socket
 {
@@ -162,7 +163,7 @@ namespace Plugins.Socket
                 return uri.Host;
             }
 
-            if (documentType != DocumentInfo.TypeUrl)
+            if (documentType != DocumentInfo.TypeFile)
             {
                 return documentName;
             }

@@ -47,6 +47,7 @@ public class PluginHost : ITimelineTypeRegistry, ISourceTypeRegistry, ITimelineF
     {
         "Plugins.BluebeamRevu",
         "Plugins.FileExplorer",
+        "Plugins.Socket",
     };
 
     private readonly Dictionary<Timeline, string> _timelineFiles = new();
