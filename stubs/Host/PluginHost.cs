@@ -46,6 +46,7 @@ public class PluginHost : ITimelineTypeRegistry, ISourceTypeRegistry, ITimelineF
     public static readonly string[] PluginAssemblies =
     {
         "Plugins.BluebeamRevu",
+        "Plugins.CustomTitle",
         "Plugins.FileExplorer",
         "Plugins.Socket",
     };
