@@ -47,15 +47,15 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
                     // during the call can give different calendars different day boundaries.
                     var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
 
-                    // Timed events always pass. An all-day event is kept when it starts before the
-                    // shifted day of "to" or ends after the shifted day of "from"; either
-                    // condition alone is enough.
+                    // Timed events always pass. An all-day event is kept when it overlaps the
+                    // range: it starts before the shifted day of "to" and ends after the shifted
+                    // day of "from".
                     return calendarEventGroup.CalendarEvents
                         .Where(
                             a =>
                                 !a.IsAllDay ||
                                 (DateTimeHelper.FromUnshiftedDateTime(a.StartTime.DateTime) <
-                                 to.AsStartDate((TimeSpan)dayStartShift) ||
+                                 to.AsStartDate((TimeSpan)dayStartShift) &&
                                  DateTimeHelper.FromUnshiftedDateTime(a.EndTime.DateTime) >
                                  from.AsStartDate((TimeSpan)dayStartShift)))
                         .Select(

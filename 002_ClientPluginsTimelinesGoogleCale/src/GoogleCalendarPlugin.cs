@@ -34,11 +34,10 @@ public class GoogleCalendarPlugin
 
     public void ConfigureTranslations(ITranslationSetup setup)
     {
-        // Supplies translation lookups for the name and two description keys; the second key has a
-        // doubled "ManicTime." prefix.
+        // Supplies translation lookups for the name and two description keys.
         setup.TranslationFile(
             translator => translator.GetTranslation(GoogleCalendarDisplayNameTranslationKey),
-            translator => translator.GetTranslation("ManicTime.ManicTime.Plugin.GoogleCalendar.Description"),
+            translator => translator.GetTranslation("ManicTime.Plugin.GoogleCalendar.Description"),
             translator => translator.GetTranslation("ManicTime.Plugin.GoogleCalendar.Description"));
     }
 }

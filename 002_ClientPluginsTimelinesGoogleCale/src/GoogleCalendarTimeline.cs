@@ -13,14 +13,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             // Yields 0 when the property was never set.
             get { return GetPropertyValueOrDefault<int>(StringTable.GetString(38095)); }
-            set { Properties[StringTable.GetString(38695)] = value; }
+            set { Properties[StringTable.GetString(38095)] = value; }
         }
 
         public string[] CalendarsToShow
         {
             // Yields null when no calendar list was stored.
             get { return GetPropertyValueOrDefault<string[]>(StringTable.GetString(38747)); }
-            set { Properties[StringTable.GetString(38815)] = value; }
+            set { Properties[StringTable.GetString(38747)] = value; }
         }
 
         public GoogleCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName) :

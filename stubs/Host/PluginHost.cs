@@ -13,7 +13,10 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
@@ -45,6 +48,7 @@ public class PluginHost : ITimelineTypeRegistry, ISourceTypeRegistry, ITimelineF
     /// <summary>The plug-ins, in the order the host loads them.</summary>
     public static readonly string[] PluginAssemblies =
     {
+        "ClientPlugins.Timelines.GoogleCalendar",
         "Plugins.BluebeamRevu",
         "Plugins.CustomTitle",
         "Plugins.FileExplorer",
@@ -167,6 +171,27 @@ public class PluginHost : ITimelineTypeRegistry, ISourceTypeRegistry, ITimelineF
             .Select(p => p.Provider.GetApplicationStatus(new ActiveProcess { ProcessName = processName, ProcessId = processId }, 0))
             .FirstOrDefault(s => s != null);
     }
+
+    /// <summary>Has the loader of the timeline's type load [from, to) and waits for its work to end.</summary>
+    public List<(DayViewLoadResult Result, Exception Error)> LoadDayView(Timeline timeline, DateTime from, DateTime to)
+    {
+        var results = new List<(DayViewLoadResult Result, Exception Error)>();
+        TimelineTypes[timeline.TimelineType.Name].Loader.BeginLoad(
+            new Dictionary<Timeline, object> { { timeline, timeline.Timestamp } },
+            from,
+            to,
+            (loaded, error) =>
+            {
+                lock (results) results.Add((loaded.GetValueOrDefault(timeline), error));
+            });
+        ThreadHelper.WaitForQueuedWork(TimeSpan.FromMinutes(2));
+        lock (results) return results.ToList();
+    }
+
+    /// <summary>What the fetcher of the timeline's type lists over those days.</summary>
+    public IEnumerable<Activity> ListActivities(Timeline timeline, DateTime firstDay, DateTime lastDay) =>
+        TimelineTypes[timeline.TimelineType.Name].Fetcher.Enumerate(
+            timeline, WindowsDayStartShiftHelper.ToDate(firstDay), WindowsDayStartShiftHelper.ToDate(lastDay), null, DefaultNodeBehavior.Include);
 
     /// <summary>Builds a timeline from its file through the factory of its type.</summary>
     public Timeline LoadTimeline(string file)

@@ -1,11 +1,7 @@
 // The host example: does the host application's part for the plug-ins, one command a run.
 using System.Globalization;
-using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Shared.DayStartShifting;
-using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Host;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
@@ -115,35 +111,22 @@ int DayView(string file, string from, string to)
         return Fail(usage);
     }
 
-    var results = new List<(DayViewLoadResult Result, Exception Error)>();
-    host.TimelineTypes[timeline.TimelineType.Name].Loader.BeginLoad(
-        new Dictionary<Timeline, object> { { timeline, timeline.Timestamp } },
-        fromTime,
-        toTime,
-        (loaded, error) =>
-        {
-            lock (results) results.Add((loaded.GetValueOrDefault(timeline), error));
-        });
-    ThreadHelper.WaitForQueuedWork(TimeSpan.FromMinutes(2));
-
-    lock (results)
+    var results = host.LoadDayView(timeline, fromTime, toTime);
+    if (results.Count == 0)
     {
-        if (results.Count == 0)
+        Console.WriteLine($"no answer for timeline {timeline.DisplayName}");
+    }
+
+    foreach (var (result, error) in results)
+    {
+        if (error != null)
         {
-            Console.WriteLine($"no answer for timeline {timeline.DisplayName}");
+            Console.WriteLine($"error for timeline {timeline.DisplayName}: {error.GetBaseException().Message}");
         }
 
-        foreach (var (result, error) in results)
+        foreach (var activity in result?.Activities ?? [])
         {
-            if (error != null)
-            {
-                Console.WriteLine($"error for timeline {timeline.DisplayName}: {error.GetBaseException().Message}");
-            }
-
-            foreach (var activity in result?.Activities ?? [])
-            {
-                PrintActivity(activity);
-            }
+            PrintActivity(activity);
         }
     }
 
@@ -159,8 +142,7 @@ int Activities(string file, string firstDay, string lastDay)
 
     try
     {
-        foreach (var activity in host.TimelineTypes[timeline.TimelineType.Name].Fetcher.Enumerate(
-                     timeline, WindowsDayStartShiftHelper.ToDate(first), WindowsDayStartShiftHelper.ToDate(last), null, DefaultNodeBehavior.Include))
+        foreach (var activity in host.ListActivities(timeline, first, last))
         {
             PrintActivity(activity);
         }

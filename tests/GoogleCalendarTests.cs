@@ -1,0 +1,114 @@
+using ClientPlugins.Timelines.GoogleCalendar;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.AppSettings;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Plugins.Tests;
+
+public class GoogleCalendarTests : IDisposable
+{
+    private const string Account = """
+        { "calendars": [
+          { "id": "work", "title": "Work", "color": "#3366CC", "events": [
+            { "id": "w1", "summary": "Night shift", "location": "Lab", "start": "2026-12-13T22:00", "end": "2026-12-14T02:00" },
+            { "id": "w2", "summary": "Holiday", "start": "2026-12-14", "end": "2026-12-15", "allDay": true },
+            { "id": "w3", "summary": "Review", "start": "2026-12-14T10:00", "end": "2026-12-14T11:00" } ] },
+          { "id": "home", "title": "Home", "color": "#AA0000", "events": [
+            { "id": "h1", "summary": "Trip", "start": "2026-12-15", "end": "2026-12-16", "allDay": true },
+            { "id": "h2", "summary": "Dinner", "start": "2026-12-13T19:00", "end": "2026-12-13T21:00" },
+            { "id": "h3", "summary": "Dentist", "start": "2026-12-20T09:00", "end": "2026-12-20T10:00" } ] },
+          { "id": "other", "title": "Other", "color": "#00AA00", "events": [
+            { "id": "o1", "summary": "Hidden", "start": "2026-12-14T12:00", "end": "2026-12-14T13:00" } ] } ] }
+        """;
+
+    private readonly TestData _data = new();
+
+    public void Dispose() => _data.Dispose();
+
+    private static readonly DateTime Today = new(2026, 12, 14);
+
+    private static string Line(Activity a) =>
+        $"{a.StartTime:dd HH:mm}-{a.EndTime:dd HH:mm} {a.Group.DisplayName} #{a.Group.Color:X6} {a.DisplayName}";
+
+    private string Timeline(string timelineKey)
+    {
+        _data.File($"Plugins/ClientPlugins.Timelines.GoogleCalendar/Content/{timelineKey}.json", Account);
+        return _data.File("t.json", $$"""{ "type": "{{GoogleCalendarPlugin.TimelineTypeName}}", "timelineKey": "acct", "displayName": "G", "calendarsToShow": ["work", "home"] }""");
+    }
+
+    [Fact]
+    public void Day_view_gives_the_shown_calendars_events_in_the_range()
+    {
+        var file = Timeline("acct");
+        using var host = _data.Host(typeof(GoogleCalendarPlugin));
+
+        var (result, error) = Assert.Single(host.LoadDayView(host.LoadTimeline(file), Today, Today.AddDays(1)));
+
+        Assert.Null(error);
+        Assert.Equal(
+            ["14 00:00-14 02:00 Work #3366CC Night shift (Lab)", "14 00:00-15 00:00 Work #3366CC Holiday", "14 10:00-14 11:00 Work #3366CC Review"],
+            result.Activities.Select(Line));
+        Assert.All(result.Activities, a => Assert.IsType<SingleGroupActivity>(a));
+    }
+
+    [Fact]
+    public void Day_view_of_an_unknown_account_reports_the_error_for_the_timeline()
+    {
+        var file = Timeline("someone-else");
+        using var host = _data.Host(typeof(GoogleCalendarPlugin));
+
+        var (result, error) = Assert.Single(host.LoadDayView(host.LoadTimeline(file), Today, Today.AddDays(1)));
+
+        Assert.Null(result);
+        Assert.IsType<FileNotFoundException>(error.GetBaseException());
+    }
+
+    [Fact]
+    public void Listing_gives_the_newest_day_first_each_by_end_time_and_follows_the_day_start_shift()
+    {
+        var file = Timeline("acct");
+        using (var host = _data.Host(typeof(GoogleCalendarPlugin)))
+        {
+            Assert.Equal(
+                ["14 00:00-15 00:00 Work #3366CC Holiday", "14 10:00-14 11:00 Work #3366CC Review", "14 00:00-14 02:00 Work #3366CC Night shift (Lab)",
+                 "13 22:00-14 00:00 Work #3366CC Night shift (Lab)", "13 19:00-13 21:00 Home #AA0000 Dinner"],
+                host.ListActivities(host.LoadTimeline(file), Today.AddDays(-1), Today).Select(Line));
+        }
+
+        _data.File("settings.json", """{ "dayStartShift": "04:00" }""");
+        using (var host = _data.Host(typeof(GoogleCalendarPlugin)))
+        {
+            Assert.Equal(
+                ["14 04:00-15 04:00 Work #3366CC Holiday", "14 10:00-14 11:00 Work #3366CC Review"],
+                host.ListActivities(host.LoadTimeline(file), Today, Today).Select(Line));
+        }
+    }
+
+    [Fact]
+    public void All_day_events_count_only_on_their_days_and_timed_ones_are_clipped_to_the_range()
+    {
+        _data.File("acct.json", """
+            { "calendars": [ { "id": "c", "title": "C", "color": "#000000", "events": [
+              { "id": "1", "summary": "Before", "start": "2026-12-13", "end": "2026-12-14", "allDay": true },
+              { "id": "2", "summary": "Today", "start": "2026-12-14", "end": "2026-12-15", "allDay": true },
+              { "id": "3", "summary": "After", "start": "2026-12-15", "end": "2026-12-16", "allDay": true },
+              { "id": "4", "summary": "Long", "start": "2026-12-13T20:00", "end": "2026-12-15T08:00" } ] } ] }
+            """);
+        var importer = new GoogleCalendarImporter(new GoogleCalendarService(_data.Dir), new GlobalAppSettings(_data.Dir, new JObject()));
+
+        var activities = importer.GetEvents("acct", () => new Group(), () => new SingleGroupActivity(), ["c"], Today, Today.AddDays(1));
+
+        Assert.Equal(["14 00:00-15 00:00 C #000000 Today", "14 00:00-15 00:00 C #000000 Long"], activities.Select(Line));
+    }
+
+    [Fact]
+    public void Group_colour_and_calendars_to_show_read_back_what_was_set()
+    {
+        var timeline = new GoogleCalendarTimeline(null, "type", "generic", t => "G") { GroupColor = 0x3366CC, CalendarsToShow = ["work"] };
+
+        Assert.Equal(0x3366CC, timeline.GroupColor);
+        Assert.Equal(["work"], timeline.CalendarsToShow);
+    }
+}
