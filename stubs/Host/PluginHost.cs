@@ -49,6 +49,7 @@ public class PluginHost : ITimelineTypeRegistry, ISourceTypeRegistry, ITimelineF
     public static readonly string[] PluginAssemblies =
     {
         "ClientPlugins.Timelines.GoogleCalendar",
+        "ClientPlugins.Timelines.OutlookCalendar",
         "Plugins.BluebeamRevu",
         "Plugins.CustomTitle",
         "Plugins.FileExplorer",
