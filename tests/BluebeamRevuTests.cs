@@ -5,7 +5,6 @@ using Xunit;
 
 namespace Plugins.Tests;
 
-[Collection("user folders")]
 public class BluebeamRevuTests : IDisposable
 {
     private readonly TestData _data = new();

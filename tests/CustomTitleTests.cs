@@ -4,7 +4,6 @@ using Xunit;
 
 namespace Plugins.Tests;
 
-[Collection("user folders")]
 public class CustomTitleTests : IDisposable
 {
     private readonly TestData _data = new();

@@ -1,5 +1,8 @@
 using Host;
 
+// Hosts share the host's static state (its thread helper, the stand-in mailbox file) and tests set user folders: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Plugins.Tests;
 
 /// <summary>A data folder of its own for each test, and a host that has loaded one plug-in from it.</summary>

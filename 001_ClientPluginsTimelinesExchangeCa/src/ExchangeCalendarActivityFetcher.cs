@@ -7,6 +7,7 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Time;
 using Office365CalendarIntegration.SSO;
@@ -41,14 +42,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// </summary>
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {
-            // Entity creation runs on the application thread. The icons are read from freshly
-            // created Group and Activity entities so meetings carry the timeline's own icons.
-            NoteIcon? noteIcon = ApplicationThread.Current.Invoke(() => timelineEntityFactory.Create<Group>(timeline).NoteIcon);
-            SpecialIcon? specialIcon = ApplicationThread.Current.Invoke(() => timelineEntityFactory.Create<Activity>(timeline).SpecialIcon);
+            var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
 
-            // A missing icon becomes the enum default before the cast to IconName. The whole fetch
-            // finishes on the application thread before the first activity is yielded.
-            foreach (var activity in ApplicationThread.Current.Invoke<IEnumerable<Activity>>(() => ExchangeCalendarService.GetActivities(iIpe, credentials, startDate, endDate, office365CalenderService, globalAppSettings.DayStartShift, (IconName)noteIcon.GetValueOrDefault(), (IconName)specialIcon.GetValueOrDefault())))
+            // A token stored on the timeline goes into the shared credentials first, so a listing
+            // after a restart needs no new sign-in.
+            if (exchangeTimeline.AccessToken != null) credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+
+            // The whole fetch, from the start of the first day to the end of the last, finishes on
+            // the application thread before the first activity is yielded.
+            foreach (var activity in ApplicationThread.Current.Invoke<IEnumerable<Activity>>(() => ExchangeCalendarImporter.GetEvents(exchangeTimeline, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), WindowsDayStartShiftHelper.AsStartDateTime(startDate, globalAppSettings.DayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(endDate, globalAppSettings.DayStartShift), office365CalenderService, iIpe.Decrypt, globalAppSettings.DayStartShift)))
                 yield return activity;
         }
     }

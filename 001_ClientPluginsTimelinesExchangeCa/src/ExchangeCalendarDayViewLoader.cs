@@ -50,12 +50,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 foreach (var key in timelinesWithTimestamps.Keys)
                 {
-                    NoteIcon? noteIcon = ApplicationThread.Current.Invoke(() => timelineEntityFactory.Create<Group>(key).NoteIcon);
-                    SpecialIcon? specialIcon = ApplicationThread.Current.Invoke(() => timelineEntityFactory.Create<Activity>(key).SpecialIcon);
+                    var timeline = (ExchangeCalendarTimeline)key;
+
+                    // A token stored on the timeline goes into the shared credentials first, so a
+                    // load after a restart needs no new sign-in.
+                    if (timeline.AccessToken != null) credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
 
                     // DayStartShift is passed so the fetched range lines up with the configured
                     // start of the day.
-                    Activity[] activities = ApplicationThread.Current.Invoke<Activity[]>(() => ExchangeCalendarService.GetActivities(iIpe, credentials, fromLocalTime, toLocalTime, office365CalenderService, globalAppSettings.DayStartShift, (IconName)noteIcon.GetValueOrDefault(), (IconName)specialIcon.GetValueOrDefault()));
+                    Activity[] activities = ApplicationThread.Current.Invoke<Activity[]>(() => ExchangeCalendarImporter.GetEvents(timeline, () => timelineEntityFactory.Create<Group>(key), () => timelineEntityFactory.Create<Activity>(key), fromLocalTime, toLocalTime, office365CalenderService, iIpe.Decrypt, globalAppSettings.DayStartShift));
 
                     // Every timeline key receives the same activities array and an empty folder
                     // array.

@@ -48,6 +48,7 @@ public class PluginHost : ITimelineTypeRegistry, ISourceTypeRegistry, ITimelineF
     /// <summary>The plug-ins, in the order the host loads them.</summary>
     public static readonly string[] PluginAssemblies =
     {
+        "ClientPlugins.Timelines.ExchangeCalendar",
         "ClientPlugins.Timelines.GoogleCalendar",
         "ClientPlugins.Timelines.OutlookCalendar",
         "Plugins.BluebeamRevu",
@@ -67,6 +68,7 @@ public class PluginHost : ITimelineTypeRegistry, ISourceTypeRegistry, ITimelineF
         var settingsFile = Path.Combine(DataDir, "settings.json");
         Settings = new GlobalAppSettings(DataDir, File.Exists(settingsFile) ? ReadJson(settingsFile) : new JObject());
         MessageClient = new TimelinesMessageClient(SaveTimeline);
+        Exchange365WS.ExchangeServicePortTypeClient.MailboxFile = Path.Combine(DataDir, Settings.GetSnapshot().Get<string>("ewsMailboxFile") ?? "ews-mailbox.json");
     }
 
     public string DataDir { get; }
