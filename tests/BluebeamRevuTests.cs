@@ -8,15 +8,10 @@ namespace Plugins.Tests;
 public class BluebeamRevuTests : IDisposable
 {
     private readonly TestData _data = new();
-    private readonly string? _oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
-    public BluebeamRevuTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _data.Dir);
+    public BluebeamRevuTests() => _data.UseAsUserFolder("XDG_DATA_HOME");
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldDataHome);
-        _data.Dispose();
-    }
+    public void Dispose() => _data.Dispose();
 
     private string WriteCache(int major, params (string Directory, string FileName, DateTime LastWrite)[] entries)
     {

@@ -7,15 +7,10 @@ namespace Plugins.Tests;
 public class CustomTitleTests : IDisposable
 {
     private readonly TestData _data = new();
-    private readonly string? _oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
-    public CustomTitleTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _data.Dir);
+    public CustomTitleTests() => _data.UseAsUserFolder("XDG_CONFIG_HOME");
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfigHome);
-        _data.Dispose();
-    }
+    public void Dispose() => _data.Dispose();
 
     private string LocalRules => Path.Combine(_data.ContentDir(typeof(CustomTitlePlugin)), "CustomTitle.rules");
 

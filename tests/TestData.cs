@@ -13,7 +13,16 @@ public sealed class TestData : IDisposable
         Directory.CreateDirectory(Dir);
     }
 
+    private readonly Dictionary<string, string?> _userFolders = new();
+
     public string Dir { get; } = Path.Combine(Path.GetTempPath(), "plugin-tests", Guid.NewGuid().ToString("N"));
+
+    /// <summary>Makes the data folder the user folder that the variable names, until the test ends.</summary>
+    public void UseAsUserFolder(string variable)
+    {
+        _userFolders[variable] = Environment.GetEnvironmentVariable(variable);
+        Environment.SetEnvironmentVariable(variable, Dir);
+    }
 
     public string File(string name, string text)
     {
@@ -32,5 +41,9 @@ public sealed class TestData : IDisposable
 
     public string ContentDir(Type pluginType) => Path.Combine(Dir, "Plugins", pluginType.Assembly.GetName().Name!, "Content");
 
-    public void Dispose() => Directory.Delete(Dir, true);
+    public void Dispose()
+    {
+        foreach (var (variable, value) in _userFolders) Environment.SetEnvironmentVariable(variable, value);
+        Directory.Delete(Dir, true);
+    }
 }
