@@ -57,7 +57,7 @@ public class CustomTitleTests : IDisposable
     }
 
     [Fact]
-    public void Rules_give_documents_which_are_cached_until_the_title_changes()
+    public void Rules_give_documents_which_are_cached_while_the_window_keeps_its_title()
     {
         using (_data.Host(typeof(CustomTitlePlugin)))
         {
@@ -73,6 +73,16 @@ public class CustomTitleTests : IDisposable
         Assert.Equal(("a.txt", "proj"), (code.DocumentGroupName, code.DocumentName));
         Assert.Null(host.GetDocument(Window("notepad", 100, "untitled")).Document);
         Assert.Null(host.GetDocument(Window("*Regex", 103, "x")).Document);
+        File.WriteAllText(LocalRules, "");
+        Assert.Equal("proj", host.GetDocument(Window("code", 102, "a.txt - proj - Code")).Document.DocumentName);
+    }
+
+    [Fact]
+    public void Edited_rules_file_changes_the_answer_for_the_next_window()
+    {
+        using var host = _data.Host(typeof(CustomTitlePlugin));
+        File.WriteAllText(LocalRules, "notepad\t(.*) - Notepad");
+        Assert.Equal("b.txt", host.GetDocument(Window("notepad", 100, "b.txt - Notepad")).Document.DocumentGroupName);
 
         File.WriteAllText(LocalRules, "notepad\tfile (.*) - Notepad");
         for (var wait = 0; wait < 50 && host.GetDocument(Window("notepad", 200 + wait, "b.txt - Notepad")).Document != null; wait++) Thread.Sleep(100);

@@ -1,6 +1,5 @@
 // Stand-in for the host application's SDK: the global settings, read from the host's settings.json.
 using System;
-using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 
 namespace Finkit.ManicTime.Shared.AppSettings
@@ -21,8 +20,7 @@ namespace Finkit.ManicTime.Shared.AppSettings
     public class GlobalAppSettings
     {
         private readonly string _dataDir;
-        private readonly List<Action<IGlobalAppSettingsSnapshot>> _subscribers = new List<Action<IGlobalAppSettingsSnapshot>>();
-        private JObject _settings;
+        private readonly JObject _settings;
 
         public GlobalAppSettings(string dataDir, JObject settings)
         {
@@ -34,31 +32,11 @@ namespace Finkit.ManicTime.Shared.AppSettings
 
         public IGlobalAppSettingsSnapshot GetSnapshot() => new Snapshot(_dataDir, (JObject)_settings.DeepClone());
 
-        /// <summary>Calls the handler with each new state of the settings until the subscription is disposed.</summary>
-        public IDisposable SafeSubscribe(Action<IGlobalAppSettingsSnapshot> handler)
-        {
-            lock (_subscribers) _subscribers.Add(handler);
-            return new Subscription(() => { lock (_subscribers) _subscribers.Remove(handler); });
-        }
-
-        /// <summary>The host's change of the settings; a failing subscriber is logged and the others still run.</summary>
-        public void Update(JObject settings)
-        {
-            _settings = settings;
-            Action<IGlobalAppSettingsSnapshot>[] subscribers;
-            lock (_subscribers) subscribers = _subscribers.ToArray();
-            foreach (var subscriber in subscribers)
-            {
-                try
-                {
-                    subscriber(GetSnapshot());
-                }
-                catch (Exception e)
-                {
-                    Logging.ApplicationLog.WriteError(e);
-                }
-            }
-        }
+        /// <summary>
+        /// Would call the handler with each new state of the settings; the stand-in's settings do not
+        /// change while it runs, so the handler is never called.
+        /// </summary>
+        public IDisposable SafeSubscribe(Action<IGlobalAppSettingsSnapshot> handler) => new Subscription();
 
         private sealed class Snapshot(string dataDir, JObject settings) : IGlobalAppSettingsSnapshot
         {
@@ -69,9 +47,11 @@ namespace Finkit.ManicTime.Shared.AppSettings
             public string DataDir() => Get<string>("dataDir") ?? dataDir;
         }
 
-        private sealed class Subscription(Action dispose) : IDisposable
+        private sealed class Subscription : IDisposable
         {
-            public void Dispose() => dispose();
+            public void Dispose()
+            {
+            }
         }
     }
 }

@@ -62,8 +62,6 @@ namespace Finkit.ManicTime.Client.Main.Views
 
         public abstract WizardModel<TState> GetNextPage();
 
-        public void Cancel() => OnCancel();
-
         protected virtual void OnCancel() => OnCloseRequested(MessageButtons.Cancel);
 
         protected void OnCloseRequested(MessageButtons button) => CloseRequested?.Invoke(button);
