@@ -11,19 +11,12 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
     public class Timeline
     {
-        private readonly Func<Timeline, string> _getDefaultDisplayName;
-
         public Timeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
         {
             TimelineType = timelineType;
-            TypeName = typeName;
-            GenericTypeName = genericTypeName;
-            _getDefaultDisplayName = getDefaultDisplayName;
         }
 
         public TimelineType TimelineType { get; }
-        public string TypeName { get; }
-        public string GenericTypeName { get; }
         public string TimelineKey { get; set; }
         public string DisplayName { get; set; }
         public string SourceTypeName { get; set; }
@@ -33,8 +26,6 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
         /// <summary>Stored settings by raw key: plain values, or JSON arrays and objects as the timeline file held them.</summary>
         public Dictionary<string, object> Properties { get; } = new Dictionary<string, object>();
-
-        public string DefaultDisplayName => _getDefaultDisplayName(this);
 
         public T GetPropertyValueOrDefault<T>(string key)
         {
