@@ -74,14 +74,14 @@ public class ExchangeCalendarTests : IDisposable
     }
 
     [Fact]
-    public void Office365_listing_runs_from_the_first_day_to_the_end_of_the_last_and_a_refused_token_gives_nothing()
+    public void Office365_listing_fetches_each_day_newest_first_and_a_refused_token_gives_nothing()
     {
         var file = Office365Timeline("tok-1");
         using var host = _data.Host(typeof(ExchangeCalendarPlugin));
 
         Assert.Equal(
-            ["14 09:00-14 09:30 Exchange Standup at Room 2 [A, B] active", "14 00:00-14 01:00 Exchange Night active", "14 00:00-16 00:00 Exchange Holiday inactive",
-             "15 09:00-15 10:00 Exchange Tomorrow active"],
+            ["15 09:00-15 10:00 Exchange Tomorrow active",
+             "14 00:00-15 00:00 Exchange Holiday inactive", "14 09:00-14 09:30 Exchange Standup at Room 2 [A, B] active", "14 00:00-14 01:00 Exchange Night active"],
             host.ListActivities(host.LoadTimeline(file), Today, Today.AddDays(1)).Select(Line));
 
         Assert.Empty(host.LoadDayView(host.LoadTimeline(Office365Timeline("tok-2")), Today, Today.AddDays(1)));

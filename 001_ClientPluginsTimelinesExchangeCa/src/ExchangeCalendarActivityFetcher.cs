@@ -12,6 +12,7 @@ using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Time;
 using Office365CalendarIntegration.SSO;
 using System.Collections.Generic;
+using System.Linq;
 using System.ServiceModel;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
@@ -48,10 +49,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // after a restart needs no new sign-in.
             if (exchangeTimeline.AccessToken != null) credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
 
-            // The whole fetch, from the start of the first day to the end of the last, finishes on
-            // the application thread before the first activity is yielded.
-            foreach (var activity in ApplicationThread.Current.Invoke<IEnumerable<Activity>>(() => ExchangeCalendarImporter.GetEvents(exchangeTimeline, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), WindowsDayStartShiftHelper.AsStartDateTime(startDate, globalAppSettings.DayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(endDate, globalAppSettings.DayStartShift), office365CalenderService, iIpe.Decrypt, globalAppSettings.DayStartShift)))
-                yield return activity;
+            // One fetch per day, from endDate down to startDate, each over that day's shifted start
+            // and end; a day's fetch finishes on the application thread before its activities are
+            // yielded, newest end first.
+            for (var date = endDate; date >= startDate; date--)
+            {
+                var dayStart = WindowsDayStartShiftHelper.AsStartDateTime(date, globalAppSettings.DayStartShift);
+                var dayEnd = WindowsDayStartShiftHelper.AsEndDateTime(date, globalAppSettings.DayStartShift);
+                foreach (var activity in ApplicationThread.Current.Invoke<IEnumerable<Activity>>(() => ExchangeCalendarImporter.GetEvents(exchangeTimeline, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), dayStart, dayEnd, office365CalenderService, iIpe.Decrypt, globalAppSettings.DayStartShift)).OrderByDescending(a => a.EndTime))
+                    yield return activity;
+            }
         }
     }
 }
