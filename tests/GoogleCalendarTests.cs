@@ -17,6 +17,7 @@ public class GoogleCalendarTests : IDisposable
             { "id": "w3", "summary": "Review", "start": "2026-12-14T10:00", "end": "2026-12-14T11:00" } ] },
           { "id": "home", "title": "Home", "color": "#AA0000", "events": [
             { "id": "h1", "summary": "Trip", "start": "2026-12-15", "end": "2026-12-16", "allDay": true },
+            { "id": "h4", "summary": "Early", "start": "2026-12-15T00:00", "end": "2026-12-15T01:00" },
             { "id": "h2", "summary": "Dinner", "start": "2026-12-13T19:00", "end": "2026-12-13T21:00" },
             { "id": "h3", "summary": "Dentist", "start": "2026-12-20T09:00", "end": "2026-12-20T10:00" } ] },
           { "id": "other", "title": "Other", "color": "#00AA00", "events": [
@@ -81,7 +82,7 @@ public class GoogleCalendarTests : IDisposable
         using (var host = _data.Host(typeof(GoogleCalendarPlugin)))
         {
             Assert.Equal(
-                ["14 04:00-15 04:00 Work #3366CC Holiday", "14 10:00-14 11:00 Work #3366CC Review"],
+                ["14 04:00-15 04:00 Work #3366CC Holiday", "15 00:00-15 01:00 Home #AA0000 Early", "14 10:00-14 11:00 Work #3366CC Review"],
                 host.ListActivities(host.LoadTimeline(file), Today, Today).Select(Line));
         }
     }

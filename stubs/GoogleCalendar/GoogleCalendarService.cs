@@ -79,7 +79,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
     public class GoogleCalendarService(string contentDir)
     {
-        /// <summary>For each requested calendar, its events overlapping [from, to].</summary>
+        /// <summary>For each requested calendar, its events overlapping [from, to); one that only touches it is left out.</summary>
         public async Task<CalendarEventGroup[]> GetCalendarEvents(string timelineKey, DateTime from, DateTime to, string[] calendarIds)
         {
             var account = await ReadAccount(timelineKey);
@@ -102,7 +102,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                             StartTime = DateTimeOffset.Parse(e.Start, CultureInfo.InvariantCulture),
                             EndTime = DateTimeOffset.Parse(e.End, CultureInfo.InvariantCulture),
                         })
-                        .Where(e => e.StartTime.DateTime <= to && e.EndTime.DateTime >= from)
+                        .Where(e => e.StartTime.DateTime < to && e.EndTime.DateTime > from)
                         .ToArray(),
                 })
                 .ToArray();
