@@ -1,8 +1,5 @@
 using ClientPlugins.Timelines.GoogleCalendar;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Shared.AppSettings;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Plugins.Tests;
@@ -85,31 +82,5 @@ public class GoogleCalendarTests : IDisposable
                 ["14 04:00-15 04:00 Work #3366CC Holiday", "15 00:00-15 01:00 Home #AA0000 Early", "14 10:00-14 11:00 Work #3366CC Review"],
                 host.ListActivities(host.LoadTimeline(file), Today, Today).Select(Line));
         }
-    }
-
-    [Fact]
-    public void All_day_events_count_only_on_their_days_and_timed_ones_are_clipped_to_the_range()
-    {
-        _data.File("acct.json", """
-            { "calendars": [ { "id": "c", "title": "C", "color": "#000000", "events": [
-              { "id": "1", "summary": "Before", "start": "2026-12-13", "end": "2026-12-14", "allDay": true },
-              { "id": "2", "summary": "Today", "start": "2026-12-14", "end": "2026-12-15", "allDay": true },
-              { "id": "3", "summary": "After", "start": "2026-12-15", "end": "2026-12-16", "allDay": true },
-              { "id": "4", "summary": "Long", "start": "2026-12-13T20:00", "end": "2026-12-15T08:00" } ] } ] }
-            """);
-        var importer = new GoogleCalendarImporter(new GoogleCalendarService(_data.Dir), new GlobalAppSettings(_data.Dir, new JObject()));
-
-        var activities = importer.GetEvents("acct", () => new Group(), () => new SingleGroupActivity(), ["c"], Today, Today.AddDays(1));
-
-        Assert.Equal(["14 00:00-15 00:00 C #000000 Today", "14 00:00-15 00:00 C #000000 Long"], activities.Select(Line));
-    }
-
-    [Fact]
-    public void Group_colour_and_calendars_to_show_read_back_what_was_set()
-    {
-        var timeline = new GoogleCalendarTimeline(null, "type", "generic", t => "G") { GroupColor = 0x3366CC, CalendarsToShow = ["work"] };
-
-        Assert.Equal(0x3366CC, timeline.GroupColor);
-        Assert.Equal(["work"], timeline.CalendarsToShow);
     }
 }

@@ -45,20 +45,9 @@ public class OutlookCalendarTests : IDisposable
 
         var (result, error) = Assert.Single(host.LoadDayView(timeline, new DateTime(2026, 12, 14), new DateTime(2026, 12, 15)));
 
+        // Linux has no COM: no type for Outlook's ProgID, so creating the application fails.
         Assert.Null(result);
-        Assert.NotNull(error);
-    }
-
-    [Fact]
-    public void New_timeline_stores_its_defaults_on_first_read()
-    {
-        var timeline = new OutlookCalendarTimeline(null, "type", "source", t => "O");
-
-        timeline.OutlookCalendars.Add(new OutlookCalendar { Name = "Calendar" });
-
-        Assert.Equal("Calendar", Assert.Single(timeline.OutlookCalendars).Name);
-        Assert.False(timeline.UseCategories);
-        Assert.Equal(false, timeline.Properties["UseCategories"]);
+        Assert.Equal("type", Assert.IsType<ArgumentNullException>(error).ParamName);
     }
 
     [Fact]

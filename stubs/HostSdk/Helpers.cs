@@ -138,23 +138,18 @@ namespace Finkit.ManicTime.Shared.Helpers
     }
 
     /// <summary>
-    /// Keeps values by key, least recently used first out: entries older than maxAge are dropped,
-    /// and the oldest go once the sizes (sizeGetter, else 1 each) pass maxCacheSize. The stand-in
-    /// takes setOptions, cleanCheckInterval and hasPriority as given and does not use them.
+    /// Keeps values by key; an entry older than maxAge is dropped when read. The stand-in takes
+    /// setOptions, maxCacheSize, sizeGetter, cleanCheckInterval and hasPriority as given and does
+    /// not use them.
     /// </summary>
     public class LruCache<TKey, TValue>
     {
         private readonly TimeSpan? _maxAge;
-        private readonly long? _maxCacheSize;
-        private readonly Func<TValue, long> _sizeGetter;
-        private readonly LinkedList<(TKey Key, TValue Value, DateTime Added)> _order = new();
-        private readonly Dictionary<TKey, LinkedListNode<(TKey Key, TValue Value, DateTime Added)>> _entries = new();
+        private readonly Dictionary<TKey, (TValue Value, DateTime Added)> _entries = new();
 
         public LruCache(object setOptions, TimeSpan? maxAge, long? maxCacheSize, Func<TValue, long> sizeGetter, TimeSpan? cleanCheckInterval, bool hasPriority)
         {
             _maxAge = maxAge;
-            _maxCacheSize = maxCacheSize;
-            _sizeGetter = sizeGetter ?? (_ => 1);
         }
 
         public TValue this[TKey key]
@@ -163,12 +158,7 @@ namespace Finkit.ManicTime.Shared.Helpers
             {
                 lock (_entries)
                 {
-                    Remove(key);
-                    _entries[key] = _order.AddFirst((key, value, DateTime.UtcNow));
-                    while (_maxCacheSize.HasValue && _order.Sum(e => _sizeGetter(e.Value)) > _maxCacheSize.Value)
-                    {
-                        Remove(_order.Last.Value.Key);
-                    }
+                    _entries[key] = (value, DateTime.UtcNow);
                 }
             }
         }
@@ -177,28 +167,18 @@ namespace Finkit.ManicTime.Shared.Helpers
         {
             lock (_entries)
             {
-                if (key == null || !_entries.TryGetValue(key, out var node))
+                if (key == null || !_entries.TryGetValue(key, out var entry))
                 {
                     return default;
                 }
 
-                if (_maxAge.HasValue && DateTime.UtcNow - node.Value.Added > _maxAge.Value)
+                if (_maxAge.HasValue && DateTime.UtcNow - entry.Added > _maxAge.Value)
                 {
-                    Remove(key);
+                    _entries.Remove(key);
                     return default;
                 }
 
-                _order.Remove(node);
-                _order.AddFirst(node);
-                return node.Value.Value;
-            }
-        }
-
-        private void Remove(TKey key)
-        {
-            if (_entries.Remove(key, out var node))
-            {
-                _order.Remove(node);
+                return entry.Value;
             }
         }
     }

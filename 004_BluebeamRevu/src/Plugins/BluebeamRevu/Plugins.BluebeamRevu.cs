@@ -97,7 +97,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
                 return null;
             }
 
-            if (!match.Success || match.Groups.Count < 2)
+            if (!match.Success && match.Groups.Count < 2)
             {
                 return null;
             }
