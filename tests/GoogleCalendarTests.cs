@@ -1,4 +1,5 @@
 using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Plugins.Activities;
 using Xunit;
 
@@ -82,5 +83,40 @@ public class GoogleCalendarTests : IDisposable
                 ["14 04:00-15 04:00 Work #3366CC Holiday", "15 00:00-15 01:00 Home #AA0000 Early", "14 10:00-14 11:00 Work #3366CC Review"],
                 host.ListActivities(host.LoadTimeline(file), Today, Today).Select(Line));
         }
+    }
+
+    [Fact]
+    public void Wizard_shows_a_failed_calendar_load_as_its_error_and_a_new_sign_in_clears_it()
+    {
+        var file = Timeline("someone-else");
+        using var host = _data.Host(typeof(GoogleCalendarPlugin));
+        var entry = host.TimelineTypes[GoogleCalendarPlugin.TimelineTypeName];
+
+        var edit = (AddGoogleCalendarTimelineViewModel)entry.CreateViewModel();
+        edit.State.EditedTimeline = host.LoadTimeline(file);
+        edit.OnViewLoaded(false);
+        Assert.True(SpinWait.SpinUntil(() => edit.Error != null, 5000));
+        Assert.IsType<FileNotFoundException>(edit.Error);
+        Assert.False(edit.ConnectionSuccessful);
+
+        var wizard = (AddGoogleCalendarTimelineViewModel)entry.CreateViewModel();
+        var changed = new List<string>();
+        wizard.PropertyChanged += (_, e) => { lock (changed) changed.Add(e.PropertyName); };
+        wizard.AuthorizeCommand.Execute();
+        Assert.True(SpinWait.SpinUntil(() => wizard.ConnectionStatusVisible, 5000));
+        lock (changed) Assert.Contains(nameof(wizard.ConnectionStatusVisible), changed);
+        var account = Directory.GetFiles(_data.ContentDir(typeof(GoogleCalendarPlugin))).Single(f => Path.GetFileName(f) != "someone-else.json");
+
+        File.WriteAllText(account, "not an account");
+        wizard.AuthorizeCommand.Execute();
+        Assert.True(SpinWait.SpinUntil(() => wizard.Error != null, 5000));
+
+        File.WriteAllText(account, Account);
+        var failedList = wizard.CalendarList;
+        wizard.AuthorizeCommand.Execute();
+        Assert.True(SpinWait.SpinUntil(() => wizard.CalendarList != failedList, 5000));
+        Assert.Null(wizard.Error);
+        Assert.True(wizard.ConnectionSuccessful);
+        Assert.Equal(["work", "home", "other"], wizard.CalendarList.Select(c => c.Id));
     }
 }

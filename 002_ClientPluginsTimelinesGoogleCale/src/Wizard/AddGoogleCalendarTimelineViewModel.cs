@@ -54,8 +54,8 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
     }
 
     /// <summary>
-    /// Also raises ConnectionSuccessful, since its value is only meaningful once the status is
-    /// shown.
+    /// Also raises ConnectionError and ConnectionSuccessful, since their values are only meaningful
+    /// once the status is shown.
     /// </summary>
     public bool ConnectionStatusVisible
     {
@@ -66,6 +66,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
                 return;
 
             field = value;
+            OnPropertyChanged(nameof(ConnectionStatusVisible));
             OnPropertyChanged("ConnectionError");
             OnPropertyChanged(nameof(ConnectionSuccessful));
         }
@@ -150,14 +151,22 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         var isNewTimeline = State.EditedTimeline == null;
 
         // For an existing timeline, opening the page is enough to list its calendars without
-        // signing in again.
+        // signing in again; a load failure is surfaced through Error instead of escaping this
+        // async void method.
         if (!isNewTimeline)
         {
             Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName)
                 ? Translation.Current[StringTable.GetString(38321)]
                 : State.EditedTimeline.DisplayName;
 
-            await LoadCalendars();
+            try
+            {
+                await LoadCalendars();
+            }
+            catch (Exception ex)
+            {
+                Error = ex;
+            }
         }
 
         // An existing timeline keeps its account, so signing in again is only offered for a new
@@ -169,6 +178,8 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
     {
         try
         {
+            // A new attempt clears the error of an earlier one.
+            Error = null;
             IsRefreshing = true;
             cancellationTokenSource = new CancellationTokenSource();
             ShowCancelButton = true;
@@ -241,9 +252,9 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["AddGoogleCalendarTimeline_DefaultDisplayName"];
         timeline.UpdateInterval = TimeSpan.FromMinutes(ResourceArrays.GetDouble(0));
 
-        // CalendarList is only assigned by LoadCalendars, so this assumes the list was loaded
-        // before the user moves on.
-        var calendarsToShow = CalendarList.Where(item => item.IsChecked).ToArray();
+        // CalendarList is only assigned by LoadCalendars; a list that failed to load counts as
+        // no calendar checked.
+        var calendarsToShow = (CalendarList ?? []).Where(item => item.IsChecked).ToArray();
 
         // At least one calendar must be checked; the error is shown and the wizard stays on this
         // page.
