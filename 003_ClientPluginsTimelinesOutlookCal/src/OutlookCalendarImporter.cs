@@ -107,8 +107,9 @@ public static class OutlookCalendarImporter
 				var groups = new Dictionary<string, Finkit.ManicTime.Plugins.Groups.Group>();
 				while (appointment is not null)
 				{
-					var start = (DateTime)InvokeMember(appointment, "StartUTC", System.Reflection.BindingFlags.GetProperty, null)!;
-					var end = (DateTime)InvokeMember(appointment, "EndUTC", System.Reflection.BindingFlags.GetProperty, null)!;
+					// The UTC times are turned to local time, as from and to are.
+					var start = ((DateTime)InvokeMember(appointment, "StartUTC", System.Reflection.BindingFlags.GetProperty, null)!).ToLocalTime();
+					var end = ((DateTime)InvokeMember(appointment, "EndUTC", System.Reflection.BindingFlags.GetProperty, null)!).ToLocalTime();
 					var allDayEvent = (bool)InvokeMember(appointment, "AllDayEvent", System.Reflection.BindingFlags.GetProperty, null)!;
 					// Timed items must overlap the range and have positive length; all-day items
 					// count only if they start on or before the day containing from.
@@ -176,6 +177,7 @@ public static class OutlookCalendarImporter
 					appointment = InvokeMember(restrictedItems, "GetNext", System.Reflection.BindingFlags.InvokeMethod, null);
 				}
 
+				System.Runtime.InteropServices.Marshal.ReleaseComObject(restrictedItems);
 				System.Runtime.InteropServices.Marshal.ReleaseComObject(items);
 				System.Runtime.InteropServices.Marshal.ReleaseComObject(calendar);
 			}
