@@ -44,7 +44,7 @@ public class SocketTests(SocketHost server) : IClassFixture<SocketHost>
 
         var (document, retriever) = server.Host.GetDocument(Window("chrome", 5000));
         Assert.Equal(nameof(SocketDocumentRetreiver), retriever);
-        Assert.Equal(("https://example.com/a/b", "https://example.com/a/b", DocumentInfo.TypeUrl, "Docs"),
+        Assert.Equal(("https://example.com/a/b", "example.com", DocumentInfo.TypeUrl, "Docs"),
             (document.DocumentName, document.DocumentGroupName, document.DocumentType, document.Title));
         Assert.Equal(ApplicationStatus.Normal, server.Host.GetStatus("chrome", 5000));
         Assert.Equal("https://example.org/", server.Host.GetDocument(Window("firefox", 77)).Document.DocumentName);

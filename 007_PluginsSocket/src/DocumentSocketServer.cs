@@ -153,7 +153,7 @@ namespace Plugins.Socket
 
         private static string ConvertDocumentGroup(string documentName, string documentType)
         {
-            if (documentType == DocumentInfo.TypeDomain)
+            if (documentType == DocumentInfo.TypeDomain || documentType == DocumentInfo.TypeUrl)
             {
                 var uri = UriParserHelper.TryParse(documentName);
                 if (uri == null)
