@@ -51,7 +51,8 @@ public class ExchangeCalendarTests : IDisposable
               { "itemId": { "id": "i1" }, "subject": "Planning", "location": "Room 5", "categories": ["Team"], "start": "{{Utc(Today.AddHours(8))}}", "end": "{{Utc(Today.AddHours(9))}}" },
               { "itemId": { "id": "i2" }, "subject": "Late call", "start": "{{Utc(Today.AddHours(22))}}", "end": "{{Utc(Today.AddHours(25))}}" },
               { "itemId": { "id": "i3" }, "subject": "Day off", "isAllDayEvent": true, "start": "{{Utc(Today)}}", "end": "{{Utc(Today.AddDays(1))}}" },
-              { "itemId": { "id": "i4" }, "subject": "Trip", "isAllDayEvent": true, "start": "{{Utc(Today.AddDays(-1))}}", "end": "{{Utc(Today.AddDays(1))}}" } ] }
+              { "itemId": { "id": "i4" }, "subject": "Trip", "isAllDayEvent": true, "start": "{{Utc(Today.AddDays(-1))}}", "end": "{{Utc(Today.AddDays(1))}}" },
+              { "itemId": { "id": "i5" }, "subject": "Tomorrow", "start": "{{Utc(Today.AddHours(33))}}", "end": "{{Utc(Today.AddHours(34))}}" } ] }
             """);
         return _data.File("legacy.json", $$"""
             { "type": "{{ExchangeCalendarLoaderPluginConstants.TimelineTypeName}}", "timelineKey": "ex", "displayName": "Legacy",

@@ -60,9 +60,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // start of the day.
                     Activity[] activities = ApplicationThread.Current.Invoke<Activity[]>(() => ExchangeCalendarImporter.GetEvents(timeline, () => timelineEntityFactory.Create<Group>(key), () => timelineEntityFactory.Create<Activity>(key), fromLocalTime, toLocalTime, office365CalenderService, iIpe.Decrypt, globalAppSettings.DayStartShift));
 
-                    // Every timeline key receives the same activities array and an empty folder
-                    // array.
-                    var results = timelinesWithTimestamps.Keys.ToDictionary(a => a, a => new DayViewLoadResult(activities, new Folder[0], null));
+                    // Each timeline is reported on its own, with its activities and an empty
+                    // folder array.
+                    var results = new[] { key }.ToDictionary(a => a, a => new DayViewLoadResult(activities, new Folder[0], null));
                     onLoadComplete(results, null);
                 }
             });

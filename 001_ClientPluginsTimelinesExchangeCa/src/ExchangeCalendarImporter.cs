@@ -187,6 +187,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     continue;
                 }
 
+                // Timed items of the widened query that lie wholly outside the requested range are
+                // dropped, as the Office 365 path drops items with no times in the window.
+                if (!item.IsAllDayEvent && (item.Start.ToLocalTime() >= to || item.End.ToLocalTime() <= from))
+                {
+                    continue;
+                }
+
                 var newActivity = getNewActivity();
 
                 newActivity.SourceId = item.ItemId.Id;

@@ -232,7 +232,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 
 
 						// The flag is true for a new timeline and false in edit mode.
-						await _authentication.RefreshTokenSilentlyAsync(_isUpdateInterval == false, _cancellationTokenSource.Token).ConfigureAwait(false);
+						await _authentication.RefreshTokenSilentlyAsync(_isUpdateInterval == false, _cancellationTokenSource.Token);
 
 
 						// Fetching today's items proves both the token and the calendar access,
