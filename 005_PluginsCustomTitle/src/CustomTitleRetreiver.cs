@@ -354,6 +354,7 @@ namespace Plugins.CustomTitle
                                 DocumentReplacement = GetRuleField(items, 6)
                             };
                     })
+                    .Where(rule => IsValidPattern(rule.TitlePattern) && (rule.DocumentPattern == null || IsValidPattern(rule.DocumentPattern)))
                     .ToArray();
             }
             catch (Exception ex)
@@ -363,6 +364,24 @@ namespace Plugins.CustomTitle
                 // Any read or parse failure is logged and treated as an empty rule set, so lookups
                 // return null instead of throwing.
                 return new WindowRule[0];
+            }
+        }
+
+        /// <summary>
+        /// A rule whose pattern does not parse is logged and left out, so that it cannot make every
+        /// lookup for its process throw.
+        /// </summary>
+        private static bool IsValidPattern(string pattern)
+        {
+            try
+            {
+                _ = new Regex(pattern);
+                return true;
+            }
+            catch (ArgumentException ex)
+            {
+                ApplicationLog.WriteError(ex);
+                return false;
             }
         }
 
