@@ -23,7 +23,7 @@ namespace Plugins.BluebeamRevu;
 [DocumentRetreiverAttribute(DocumentCacheOption = DocumentCacheOption.GlobalStatic)]
 public class BluebeamRevuRetriever : DocumentRetreiverBase
 {
-    private readonly Dictionary<int, DateTime> lastAccessTimes = new(); // stored last read times for PIDs
+    private readonly Dictionary<int, DateTime> lastAccessTimes = new(); // stored last read times per Revu major version
     private readonly Dictionary<int, IReadOnlyDictionary<string, DocumentRecord>> readHistoryCache = new(); // Key is matched from open Revu document tab
 
     protected override bool CheckForProcess(ApplicationInfo application)
@@ -49,17 +49,17 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
                 return null;
             }
 
-            CacheHistoryForPid(application.ProductMajorPart.Value); // ensure data is cached and up to date
+            CacheHistoryForVersion(application.ProductMajorPart.Value); // ensure data is cached and up to date
 
             if (this.readHistoryCache.GetValueOrDefault(application.ProductMajorPart.Value) is
-                { } dataForPidCache &&
-                dataForPidCache.GetValueOrDefault(extractedFilePath.TrimEnd('.')) is { } documentRecord)
+                { } dataForVersionCache &&
+                dataForVersionCache.GetValueOrDefault(extractedFilePath.TrimEnd('.')) is { } documentRecord)
             {
                 return CreateDocumentInfo(documentRecord);
             }
             else
             {
-                ApplicationLog.WriteInfo($@"No file found for {extractedFilePath} in cache", Array.Empty<object>());
+                ApplicationLog.WriteInfo($"No file found for {extractedFilePath} in cache");
             }
         }
         catch (Exception e)
@@ -111,18 +111,17 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
         }
     }
 
-    private void CacheHistoryForPid(int pidKey)
+    private void CacheHistoryForVersion(int productMajorVersion)
     {
-        FileInfo fileInfo = new FileInfo(BuildPathForPid(pidKey));
+        FileInfo fileInfo = new FileInfo(BuildPathForVersion(productMajorVersion));
 
         if (!fileInfo.Exists)
         {
-            if (!this.readHistoryCache.ContainsKey(pidKey))
+            if (!this.readHistoryCache.ContainsKey(productMajorVersion))
             {
-                ApplicationLog.WriteError("File not found: " + fileInfo.FullName + ". PID not existing.",
-                    Array.Empty<object>());
+                ApplicationLog.WriteError("File not found: " + fileInfo.FullName + ". PID not existing.");
 
-                this.readHistoryCache.Add(pidKey, ReadOnlyDictionary<string, DocumentRecord>.Empty);
+                this.readHistoryCache.Add(productMajorVersion, ReadOnlyDictionary<string, DocumentRecord>.Empty);
             }
 
             return;
@@ -130,19 +129,19 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
 
         // Reload and overwrite existing cache due to updated cache file
 
-        if (this.readHistoryCache.GetValueOrDefault(pidKey) is not null &&
-            fileInfo.LastWriteTimeUtc == this.lastAccessTimes.GetValueOrDefault(pidKey))
+        if (this.readHistoryCache.GetValueOrDefault(productMajorVersion) is not null &&
+            fileInfo.LastWriteTimeUtc == this.lastAccessTimes.GetValueOrDefault(productMajorVersion))
         {
             return;
         }
 
-        this.readHistoryCache[pidKey] = ReadHistoryFile(fileInfo)
+        this.readHistoryCache[productMajorVersion] = ReadHistoryFile(fileInfo)
             .Select(details => new KeyValuePair<string, DocumentRecord>(Path.GetFileNameWithoutExtension(details.FileName), details))
             .GroupBy(pair => pair.Key)
             .Select(s => s.OrderByDescending(o => o.Value.LastWriteUtc).First())
             .ToDictionary(key => key.Key, value => value.Value);
 
-        this.lastAccessTimes[pidKey] = fileInfo.LastWriteTimeUtc;
+        this.lastAccessTimes[productMajorVersion] = fileInfo.LastWriteTimeUtc;
     }
 
     private DocumentRecord[] ReadHistoryFile(FileInfo fileInfo)
@@ -172,13 +171,11 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
         };
     }
 
-    private string BuildPathForPid(int pidKey)
+    private string BuildPathForVersion(int productMajorVersion)
     {
         var appFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var revuFolder = $@"Bluebeam Software\Revu\{pidKey}";
+        var revuFolder = $@"Bluebeam Software\Revu\{productMajorVersion}";
         var revuFolderPath = Path.Combine(appFolder, revuFolder);
-        var filePath = Path.Combine(revuFolderPath, "MetadataCache_Session.rls");
-
-        return filePath;
+        return Path.Combine(revuFolderPath, "MetadataCache_Session.rls");
     }
 }

@@ -22,11 +22,9 @@ internal static class DocumentReader
 {
     public static DocumentRecord[] ReadDocuments(BinaryReader reader)
     {
-        uint entryCount = default;
-
         reader.ReadUInt32();
         reader.ReadInt64();
-        entryCount = reader.ReadUInt32();
+        var entryCount = reader.ReadUInt32();
 
         return Enumerable.Range(1, (int)entryCount)
             .Select(_ =>
