@@ -91,20 +91,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             var result = new List<Activity>();
             var group = getNewGroup();
-            {
-                group.DisplayName = "Exchange";
-                group.DisplayKey = group.DisplayName;
-                group.Color = ColorHelper.RgbValuesToColor(0, 188, 242);
-                group.SourceId = "Exchange";
-            };
+            group.DisplayName = "Exchange";
+            group.DisplayKey = group.DisplayName;
+            group.Color = ColorHelper.RgbValuesToColor(0, 188, 242);
+            group.SourceId = "Exchange";
 
-            var items = calendarItems;
             // The mailbox time zone id must be known to this system's time zone database, or this
             // throws before any item is processed.
             var winTimeZone = TimeZoneInfo.FindSystemTimeZoneById(outlookTimezone.TimeZone);
-            for (int i = 0; i < items.Length; i++)
+            for (int i = 0; i < calendarItems.Length; i++)
             {
-                var item = items[i];
+                var item = calendarItems[i];
                 // An all-day item is kept only when it starts exactly at the shifted start of the
                 // requested day, so a multi-day event is kept on its first day only.
                 if (item.IsAllDay && from.GetShiftedTime(dayStartShift) != item.Start.DateTime)
@@ -177,10 +174,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             group.SourceId = "Exchange";
             group.DisplayKey = group.DisplayName;
 
-            var items = calendarItems;
-            for (int i = 0; i < items.Length; i++)
+            for (int i = 0; i < calendarItems.Length; i++)
             {
-                var item = items[i];
+                var item = calendarItems[i];
                 // Same first-day rule as the Office 365 path, comparing against local time.
                 if (item.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != item.Start.ToLocalTime())
                 {

@@ -34,34 +34,31 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             // Multiple instances are allowed, so several calendars can each have their own
             // timeline.
-            TimelineType timelineType = new TimelineType(pluginContext.Spec, "ManicTime/ExchangeCalendar", () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"))
+            TimelineType timelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => translator.GetTranslation(DefaultDisplayName))
               .WithAllowMultipleInstances(true);
 
             timelineTypeRegistry.RegisterTimeline(timelineType);
 
             // Every registration below must use the same type name string, or the pieces
             // registered here will not find each other.
-            timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>("ManicTime/ExchangeCalendar", () =>
-            {
-                string typeName = "ManicTime/ExchangeCalendar";
-                return new ExchangeCalendarTimeline(timelineType, typeName, ResourceStrings.GetString(11108), a => a.TimelineType.GetDefaultDisplayName());
-            });
+            timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () =>
+                new ExchangeCalendarTimeline(timelineType, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ResourceStrings.GetString(11108), a => a.TimelineType.GetDefaultDisplayName()));
 
             // Each entity on this timeline belongs to a single group, matching the one "Exchange"
             // group the importer creates.
-            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>("ManicTime/ExchangeCalendar", () => new SingleGroupActivity());
+            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => new SingleGroupActivity());
 
-            sourceTypeRegistry.RegisterDayViewLoader("ManicTime/ExchangeCalendar", loader);
+            sourceTypeRegistry.RegisterDayViewLoader(ExchangeCalendarLoaderPluginConstants.SourceTypeName, loader);
 
-            sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ManicTime/ExchangeCalendar", createAddExchangeCalendarSourceTimelineViewModel);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(ExchangeCalendarLoaderPluginConstants.SourceTypeName, createAddExchangeCalendarSourceTimelineViewModel);
 
             // The 3 is passed to SourceType as given.
-            sourceTypeRegistry.RegisterSourceType(new SourceType("ManicTime/ExchangeCalendar", () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"), 3)
+            sourceTypeRegistry.RegisterSourceType(new SourceType(ExchangeCalendarLoaderPluginConstants.SourceTypeName, () => translator.GetTranslation(DefaultDisplayName), 3)
               .WithHelpTopic(WebTopics.HelpAddExchangeTimeline)
               .WithIcon32Path("appicon-exchange_16.png")
               .WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Description")));
 
-            sourceTypeRegistry.RegisterActivityFetcher("ManicTime/ExchangeCalendar", exchangeCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterActivityFetcher(ExchangeCalendarLoaderPluginConstants.SourceTypeName, exchangeCalendarActivityFetcher);
         }
     }
 }

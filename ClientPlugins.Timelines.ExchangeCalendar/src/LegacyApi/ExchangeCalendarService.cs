@@ -40,30 +40,30 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             findCalendarRequest.Item = schedulePeriod;
             findCalendarRequest.ItemShape = itemType;
 
-            FindItemResponse FindItemResponse = client.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, findCalendarRequest));
+            FindItemResponse findItemResponse = client.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, findCalendarRequest));
 
             // Only the first response message is checked, as one request with one folder yields
             // one message.
-            if (FindItemResponse.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != ResponseClassType.Success)
+            if (findItemResponse.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != ResponseClassType.Success)
             {
                 throw new Exception(string.Format(
                     "Find Error: ResponseCode: {0} MessageText: {1}",
-                    FindItemResponse.FindItemResponse1.ResponseMessages.Items[0].ResponseCode,
-                    FindItemResponse.FindItemResponse1.ResponseMessages.Items[0].MessageText
+                    findItemResponse.FindItemResponse1.ResponseMessages.Items[0].ResponseCode,
+                    findItemResponse.FindItemResponse1.ResponseMessages.Items[0].MessageText
                     ));
             }
 
-            Exchange365WS.ArrayOfRealItemsType ArrayOfRealItemsType = (Exchange365WS.ArrayOfRealItemsType)((Exchange365WS.FindItemResponseMessageType)FindItemResponse.FindItemResponse1.ResponseMessages.Items[0]).RootFolder.Item;
+            ArrayOfRealItemsType realItems = (ArrayOfRealItemsType)((FindItemResponseMessageType)findItemResponse.FindItemResponse1.ResponseMessages.Items[0]).RootFolder.Item;
 
             // A period with no appointments returns an empty array rather than null.
-            if (ArrayOfRealItemsType.Items == null)
+            if (realItems.Items == null)
             {
                 return new CalendarItemType[0];
             }
 
             // Cast is lazy, so a non-calendar entry in the result only throws when the caller
             // enumerates it, not inside this method.
-            return ArrayOfRealItemsType.Items.Cast<Exchange365WS.CalendarItemType>();
+            return realItems.Items.Cast<CalendarItemType>();
         }
     }
 }

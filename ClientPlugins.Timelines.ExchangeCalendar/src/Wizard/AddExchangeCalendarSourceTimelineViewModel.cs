@@ -33,7 +33,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 	private readonly Office365CalendarService _office365CalenderService;
 	private readonly IPE _iIpe;
 	private readonly GlobalAppSettings _globalAppSettings;
-	private bool _isUpdateInterval;
+	private bool _isEditing;
 	private DelegateCommand _testConnectionCommand;
 	private string _updateInterval;
 	private string _title;
@@ -208,7 +208,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 						// before the access check runs.
 						if (editedTimeline.AccessToken != null) _credentials.SetGlobalCredentialsFromTimelineOptions(editedTimeline);
 
-						_isUpdateInterval = true;
+						_isEditing = true;
 
 				}
 
@@ -232,7 +232,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 
 
 						// The flag is true for a new timeline and false in edit mode.
-						await _authentication.RefreshTokenSilentlyAsync(_isUpdateInterval == false, _cancellationTokenSource.Token);
+						await _authentication.RefreshTokenSilentlyAsync(_isEditing == false, _cancellationTokenSource.Token);
 
 
 						// Fetching today's items proves both the token and the calendar access,
@@ -300,11 +300,9 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 	/// </summary>
 	public override Task<bool> CanMoveToNextPage()
 	{
-		var result = Task.Run(() =>
+		return Task.Run(() =>
 				Application.Current.Dispatcher.Invoke(OnEditMoveButton)
 		);
-
-		return result;
 	}
 
 	private bool OnEditMoveButton()
