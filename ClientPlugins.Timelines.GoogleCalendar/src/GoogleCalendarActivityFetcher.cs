@@ -61,8 +61,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 					DefaultCalendarsFolder,
 					DefaultCalendarEvent,
 					((GoogleCalendarTimeline)timeline).CalendarsToShow,
-					WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)dayStartShift),
-					WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan)dayStartShift));
+					WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift),
+					WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift));
 
 				foreach (var activity in activities.OrderByDescending(a => a.EndTime))
 				{

@@ -55,16 +55,16 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
                             a =>
                                 !a.IsAllDay ||
                                 (DateTimeHelper.FromUnshiftedDateTime(a.StartTime.DateTime) <
-                                 to.AsStartDate((TimeSpan)dayStartShift) &&
+                                 to.AsStartDate(dayStartShift) &&
                                  DateTimeHelper.FromUnshiftedDateTime(a.EndTime.DateTime) >
-                                 from.AsStartDate((TimeSpan)dayStartShift)))
+                                 from.AsStartDate(dayStartShift)))
                         .Select(
                             a =>
                             {
                                 var calendarEvent = createActivity();
                                 // Prefixing the group id keeps activity ids distinct when the same
                                 // event id shows up in more than one calendar.
-                                calendarEvent.SourceId = $"{@group.GroupId}_{a.Id}";
+                                calendarEvent.SourceId = $"{group.GroupId}_{a.Id}";
                                 calendarEvent.DisplayName = a.Summary +
                                                                (string.IsNullOrEmpty(a.Location)
                                                                    ? ""
