@@ -29,8 +29,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {
-            var s = _globalAppSettings.GetSnapshot();
-            var dayStartShift = s.GetDayStartShift();
+            var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
 
             // Walks from endDate down to startDate inclusive; if startDate is greater than endDate
             // nothing is yielded.

@@ -4,6 +4,7 @@ using System.Linq;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
@@ -75,7 +76,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 toLocalTime,
                 _globalAppSettings.GetSnapshot().GetDayStartShift());
             // This source has no folders, so an empty folder list is returned.
-            return new DayViewLoadResult(activities, Array.Empty<Finkit.ManicTime.Plugins.Folders.Folder>(), null);
+            return new DayViewLoadResult(activities, Array.Empty<Folder>(), null);
         }
     }
 }

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Win32.COM;
 using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
@@ -19,7 +21,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar;
 /// </summary>
 public static class OutlookCalendarImporter
 {
-	public static Activity[] GetEvents(List<OutlookCalendar> outlookCalendars, bool useCategories, Func<Finkit.ManicTime.Plugins.Groups.Group> getNewGroup, Func<Activity> getNewActivity, DateTime from,
+	public static Activity[] GetEvents(List<OutlookCalendar> outlookCalendars, bool useCategories, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from,
 		DateTime to, TimeSpan dayStartShift)
 	{
 		object? app = null;
@@ -48,29 +50,29 @@ public static class OutlookCalendarImporter
 				ApplicationLog.WriteError(exception);
 				app = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application")!);
 			}
-			object session = InvokeMember(app!, "Session", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>())!;
+			object session = InvokeMember(app!, "Session", BindingFlags.GetProperty, Array.Empty<object>())!;
 			var activities = new List<Activity>();
 			var outlookGroups = new OutlookGroups();
 
-			object folders = InvokeMember(app!, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, "MAPI")!;
+			object mapiNamespace = InvokeMember(app!, "GetNamespace", BindingFlags.InvokeMethod, "MAPI")!;
 			try
 			{
 				// A COMException while reading categories is swallowed, leaving only default
 				// groups, so import still works when categories can't be read.
-				var folderEnumerator = (System.Collections.IEnumerable)InvokeMember(folders, "Categories", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>())!;
-				foreach (object folder in folderEnumerator)
+				var outlookCategories = (System.Collections.IEnumerable)InvokeMember(mapiNamespace, "Categories", BindingFlags.GetProperty, Array.Empty<object>())!;
+				foreach (object category in outlookCategories)
 				{
 					var group = getNewGroup();
-					group.DisplayName = InvokeMember(folder, "Name", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>())!.ToString()!;
+					group.DisplayName = InvokeMember(category, "Name", BindingFlags.GetProperty, Array.Empty<object>())!.ToString()!;
 					group.DisplayKey = group.DisplayName;
 					// Throws if a category uses a color index outside 0 to 25, which aborts the
 					// whole import.
-					group.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeMember(folder, "Color", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>())!);
+					group.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeMember(category, "Color", BindingFlags.GetProperty, Array.Empty<object>())!);
 					group.SourceId = group.DisplayName;
 					outlookGroups.Add(group);
 				}
 
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(folderEnumerator);
+				Marshal.ReleaseComObject(outlookCategories);
 			}
 			catch (COMException)
 			{
@@ -83,9 +85,9 @@ public static class OutlookCalendarImporter
 			{
 				// A null calendar id means the default calendar folder (folder type 9).
 				object calendar = outlookCalendar.OutlookCalendarId == null
-					? InvokeMember(folders, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, 9)!
-					: InvokeMember(session, "GetFolderFromID", System.Reflection.BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId)!;
-				object items = InvokeMember(calendar, "Items", System.Reflection.BindingFlags.InvokeMethod, null)!;
+					? InvokeMember(mapiNamespace, "GetDefaultFolder", BindingFlags.InvokeMethod, 9)!
+					: InvokeMember(session, "GetFolderFromID", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId)!;
+				object items = InvokeMember(calendar, "Items", BindingFlags.InvokeMethod, null)!;
 
 				var calendarGroup = getNewGroup();
 				calendarGroup.Color = outlookCalendar.Color;
@@ -98,32 +100,32 @@ public static class OutlookCalendarImporter
 
 				// Sort and IncludeRecurrences must be set before Restrict, or recurring
 				// occurrences are not expanded into individual items.
-				InvokeMember(items, "Sort", System.Reflection.BindingFlags.InvokeMethod, "[Start]", false);
-				InvokeMember(items, "IncludeRecurrences", System.Reflection.BindingFlags.SetProperty, true);
-				object restrictedItems = InvokeMember(items, "Restrict", System.Reflection.BindingFlags.InvokeMethod, filter)!;
-				object? appointment = InvokeMember(restrictedItems, "GetFirst", System.Reflection.BindingFlags.InvokeMethod, null);
+				InvokeMember(items, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
+				InvokeMember(items, "IncludeRecurrences", BindingFlags.SetProperty, true);
+				object restrictedItems = InvokeMember(items, "Restrict", BindingFlags.InvokeMethod, filter)!;
+				object? appointment = InvokeMember(restrictedItems, "GetFirst", BindingFlags.InvokeMethod, null);
 				// Subject groups are per calendar and keyed by lowercase subject, so "Standup" and
 				// "standup" share the group created by the first one seen.
-				var groups = new Dictionary<string, Finkit.ManicTime.Plugins.Groups.Group>();
+				var groups = new Dictionary<string, Group>();
 				while (appointment is not null)
 				{
 					// The UTC times are turned to local time, as from and to are.
-					var start = ((DateTime)InvokeMember(appointment, "StartUTC", System.Reflection.BindingFlags.GetProperty, null)!).ToLocalTime();
-					var end = ((DateTime)InvokeMember(appointment, "EndUTC", System.Reflection.BindingFlags.GetProperty, null)!).ToLocalTime();
-					var allDayEvent = (bool)InvokeMember(appointment, "AllDayEvent", System.Reflection.BindingFlags.GetProperty, null)!;
+					var start = ((DateTime)InvokeMember(appointment, "StartUTC", BindingFlags.GetProperty, null)!).ToLocalTime();
+					var end = ((DateTime)InvokeMember(appointment, "EndUTC", BindingFlags.GetProperty, null)!).ToLocalTime();
+					var allDayEvent = (bool)InvokeMember(appointment, "AllDayEvent", BindingFlags.GetProperty, null)!;
 					// Timed items must overlap the range and have positive length; all-day items
 					// count only if they start on or before the day containing from.
 					if (!allDayEvent && start <= to && end >= from && start < end || allDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift))
 					{
-						string subject = InvokeMember(appointment, "Subject", System.Reflection.BindingFlags.GetProperty, null)!.ToString()!;
-						string location = InvokeMember(appointment, "Location", System.Reflection.BindingFlags.GetProperty, null)!.ToString()!;
-						string entryId = InvokeMember(appointment, "EntryID", System.Reflection.BindingFlags.GetProperty, null)!.ToString()!;
-						string body = InvokeMember(appointment, "Body", System.Reflection.BindingFlags.GetProperty, null)!.ToString()!;
+						string subject = InvokeMember(appointment, "Subject", BindingFlags.GetProperty, null)!.ToString()!;
+						string location = InvokeMember(appointment, "Location", BindingFlags.GetProperty, null)!.ToString()!;
+						string entryId = InvokeMember(appointment, "EntryID", BindingFlags.GetProperty, null)!.ToString()!;
+						string body = InvokeMember(appointment, "Body", BindingFlags.GetProperty, null)!.ToString()!;
 
 						var activity = getNewActivity();
 						activity.SourceId = entryId;
 						activity.DisplayName = subject + (string.IsNullOrEmpty(location) ? "" : $" at {location}");
-						var categories = InvokeMember(appointment, "Categories", System.Reflection.BindingFlags.GetProperty, null)!.ToString()!;
+						var categories = InvokeMember(appointment, "Categories", BindingFlags.GetProperty, null)!.ToString()!;
 						if (useCategories)
 							activity.Group = outlookGroups.GetGroup(categories);
 						else
@@ -173,23 +175,23 @@ public static class OutlookCalendarImporter
 
 					// Each appointment is released before moving on so Outlook does not keep one
 					// RCW per item alive.
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(appointment);
-					appointment = InvokeMember(restrictedItems, "GetNext", System.Reflection.BindingFlags.InvokeMethod, null);
+					Marshal.ReleaseComObject(appointment);
+					appointment = InvokeMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod, null);
 				}
 
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(restrictedItems);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(items);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(calendar);
+				Marshal.ReleaseComObject(restrictedItems);
+				Marshal.ReleaseComObject(items);
+				Marshal.ReleaseComObject(calendar);
 			}
 
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(folders);
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(session);
+			Marshal.ReleaseComObject(mapiNamespace);
+			Marshal.ReleaseComObject(session);
 			return activities.ToArray();
 		}
 		finally
 		{
 			if (app is not null)
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(app);
+				Marshal.ReleaseComObject(app);
 		}
 	}
 
@@ -203,18 +205,18 @@ public static class OutlookCalendarImporter
 		try
 		{
 			outlook = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application")!);
-			object session = InvokeMember(outlook!, "Session", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>())!;
-			object folders = InvokeMember(session, "Folders", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>())!;
+			object session = InvokeMember(outlook!, "Session", BindingFlags.GetProperty, Array.Empty<object>())!;
+			object folders = InvokeMember(session, "Folders", BindingFlags.GetProperty, Array.Empty<object>())!;
 			var result = new List<OutlookCalendarFolder>();
 			TraverseFolders(result, "", folders, 0);
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(session);
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(folders);
+			Marshal.ReleaseComObject(session);
+			Marshal.ReleaseComObject(folders);
 			return result;
 		}
 		finally
 		{
 			if (outlook is not null)
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(outlook);
+				Marshal.ReleaseComObject(outlook);
 		}
 	}
 
@@ -224,18 +226,18 @@ public static class OutlookCalendarImporter
 	/// </summary>
 	static void TraverseFolders(List<OutlookCalendarFolder> outlookFolders, string parentFolder, object folders, int depth)
 	{
-		object? folder = InvokeMember(folders, "GetFirst", System.Reflection.BindingFlags.InvokeMethod, null);
+		object? folder = InvokeMember(folders, "GetFirst", BindingFlags.InvokeMethod, null);
 		while (folder is not null)
 		{
 			// A failing folder is logged and skipped; the finally block still releases it and
 			// advances, so one bad folder does not stop the listing.
 			try
 			{
-				int folderType = (int)InvokeMember(folder, "DefaultItemType", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>())!;
-				object? folderName = InvokeMember(folder, "Name", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
+				int folderType = (int)InvokeMember(folder, "DefaultItemType", BindingFlags.GetProperty, Array.Empty<object>())!;
+				object? folderName = InvokeMember(folder, "Name", BindingFlags.GetProperty, Array.Empty<object>());
 				if (folderType == 1)
 				{
-					object folderId = InvokeMember(folder, "EntryId", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>())!;
+					object folderId = InvokeMember(folder, "EntryId", BindingFlags.GetProperty, Array.Empty<object>())!;
 					outlookFolders.Add(new OutlookCalendarFolder
 					{
 						Name = string.IsNullOrEmpty(parentFolder) ? folderName!.ToString() : parentFolder + "/" + (folderName == null ? null : folderName.ToString()),
@@ -243,13 +245,13 @@ public static class OutlookCalendarImporter
 					});
 				}
 
-				object subfolders = InvokeMember(folder, "Folders", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>())!;
+				object subfolders = InvokeMember(folder, "Folders", BindingFlags.GetProperty, Array.Empty<object>())!;
 				if (folderType == 1 || depth <= 1)
 				{
 					TraverseFolders(outlookFolders, string.IsNullOrEmpty(parentFolder) ? folderName!.ToString()! : parentFolder + "/" + (folderName == null ? null : folderName.ToString()), subfolders, depth + 1);
 				}
 
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(subfolders);
+				Marshal.ReleaseComObject(subfolders);
 			}
 			catch (Exception ex)
 			{
@@ -257,8 +259,8 @@ public static class OutlookCalendarImporter
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-				folder = InvokeMember(folders, "GetNext", System.Reflection.BindingFlags.InvokeMethod, null);
+				Marshal.ReleaseComObject(folder);
+				folder = InvokeMember(folders, "GetNext", BindingFlags.InvokeMethod, null);
 			}
 		}
 	}
@@ -266,7 +268,7 @@ public static class OutlookCalendarImporter
 	/// <summary>
 	/// Late-bound call through IDispatch; args may be null for members that take no arguments.
 	/// </summary>
-	private static object? InvokeMember(object target, string memberName, System.Reflection.BindingFlags bindingFlags, params object?[]? args)
+	private static object? InvokeMember(object target, string memberName, BindingFlags bindingFlags, params object?[]? args)
 	{
 		return target.GetType().InvokeMember(memberName, bindingFlags, null, target, args);
 	}

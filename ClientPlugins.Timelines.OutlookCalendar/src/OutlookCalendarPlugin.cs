@@ -19,7 +19,7 @@ public class OutlookCalendarPlugin
     public const string TimelineTypeName = "ManicTime/OutlookCalendar";
 
     [TimelineType(Name, SourceTypeName)]
-    public TimelineType OutlookCalendarOutlookCalendarTimeline(ITranslator translator)
+    public TimelineType CreateOutlookCalendarTimelineType(ITranslator translator)
     {
         // The factory lambda below captures this variable, so it must be declared before
         // assignment; each created timeline then gets the finished type object.

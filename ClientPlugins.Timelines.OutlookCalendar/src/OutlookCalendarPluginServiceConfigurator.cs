@@ -1,6 +1,5 @@
-using IServiceCollection = Microsoft.Extensions.DependencyInjection.IServiceCollection;
+using Microsoft.Extensions.DependencyInjection;
 using IServiceConfigurator = ManicTime.IServiceConfigurator;
-using ServiceCollectionServiceExtensions = Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
 
@@ -10,7 +9,7 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
     {
         // Both are singletons, so one instance is shared across all timelines and must hold no
         // per-timeline state.
-        ServiceCollectionServiceExtensions.AddSingleton<OutlookCalendarDayViewLoader>(services);
-        ServiceCollectionServiceExtensions.AddSingleton<OutlookCalendarActivityFetcher>(services);
+        services.AddSingleton<OutlookCalendarDayViewLoader>();
+        services.AddSingleton<OutlookCalendarActivityFetcher>();
     }
 }

@@ -32,7 +32,7 @@ public class OutlookCalendarModelItem: INotifyPropertyChanged
         set
         {
             // Reference comparison, so an equal but distinct folder still raises a change.
-            if ((object)_folder == value)
+            if (_folder == value)
                 return;
             _folder = value;
             OnPropertyChanged("OutlookCalendarFolder");
