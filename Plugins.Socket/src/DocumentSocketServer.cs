@@ -20,11 +20,9 @@ namespace Plugins.Socket
     {
         public ApplicationStatus? GetApplicationStatus(ActiveProcess process, nint windowHandle)
         {
-            var browserProcess = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
+            var isPrivate = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
 
-            var status = browserProcess.HasValue ? ( browserProcess != true ? ApplicationStatus.Normal : ApplicationStatus.Private) : (ApplicationStatus?)null;
-
-            return status;
+            return isPrivate.HasValue ? (isPrivate != true ? ApplicationStatus.Normal : ApplicationStatus.Private) : null;
         }
     }
 
@@ -202,21 +200,21 @@ namespace Plugins.Socket
     }
     public class DocumentExtension : WebSocketBehavior
     {
-        public DocumentExtension() : base()
+        public DocumentExtension()
         {
             this.IgnoreExtensions = true;
         }
 
         protected override void OnMessage(MessageEventArgs e)
         {
-            var mail = JsonConvert.DeserializeObject<BrowserMessage>(e.Data);
-            if (!mail.ProcessId.HasValue)
+            var message = JsonConvert.DeserializeObject<BrowserMessage>(e.Data);
+            if (!message.ProcessId.HasValue)
             {
-                DocumentSocketServer.DocumentCacheByProcessName[mail.ProcessName.ToLower()] = mail;
+                DocumentSocketServer.DocumentCacheByProcessName[message.ProcessName.ToLower()] = message;
             }
             else
             {
-                DocumentSocketServer.DocumentCacheById[mail.ProcessId.Value] = mail;
+                DocumentSocketServer.DocumentCacheById[message.ProcessId.Value] = message;
             }
         }
 
