@@ -130,7 +130,7 @@ namespace Plugins.CustomTitle
                     // configured path counts, ignoring case.
                     if (string.Compare(e.FullPath, _path, StringComparison.InvariantCultureIgnoreCase) == 0)
                     {
-                        _events_Changed();
+                        RaiseChanged();
                     }
                 }
             }
@@ -146,11 +146,11 @@ namespace Plugins.CustomTitle
                 && File.Exists(Path.Combine(e.FullPath, _fileName))
                 || string.Compare(e.OldFullPath, _path, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
-                _events_Changed();
+                RaiseChanged();
             }
         }
 
-        private void _events_Changed()
+        private void RaiseChanged()
         {
             // Runs on the watcher's thread; the file handler still holds the lock while
             // subscribers run.

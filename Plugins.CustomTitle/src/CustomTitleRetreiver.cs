@@ -396,13 +396,11 @@ namespace Plugins.CustomTitle
                 return null;
             }
           
-            string item = items[index];
+            string normalizedItem = items[index]?.Trim();
 
-            string normolizedItem = item?.Trim();
-
-            if (normolizedItem != null && string.IsNullOrEmpty(normolizedItem) == false)
+            if (normalizedItem != null && string.IsNullOrEmpty(normalizedItem) == false)
             {
-                return normolizedItem;
+                return normalizedItem;
             }
         
             return null;
