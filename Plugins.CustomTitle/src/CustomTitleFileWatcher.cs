@@ -121,18 +121,20 @@ namespace Plugins.CustomTitle
 
         private void _fileWatcher_Event(object sender, FileSystemEventArgs e)
         {
+            bool isWatchedFile;
             lock (_lockObject)
             {
-                // Events already queued after Stop find the field null and are dropped.
-                if (_fileWatcher != null)
-                {
-                    // The filter matches the file name in any subfolder, so only the exact
-                    // configured path counts, ignoring case.
-                    if (string.Compare(e.FullPath, _path, StringComparison.InvariantCultureIgnoreCase) == 0)
-                    {
-                        RaiseChanged();
-                    }
-                }
+                // Events already queued after Stop find the field null and are dropped. The filter
+                // matches the file name in any subfolder, so only the exact configured path
+                // counts, ignoring case.
+                isWatchedFile = _fileWatcher != null && string.Compare(e.FullPath, _path, StringComparison.InvariantCultureIgnoreCase) == 0;
+            }
+
+            // Raised outside the lock, so a subscriber that holds its own lock while it stops this
+            // watcher (the retriever on dispose) cannot deadlock with this handler.
+            if (isWatchedFile)
+            {
+                RaiseChanged();
             }
         }
 
@@ -152,8 +154,7 @@ namespace Plugins.CustomTitle
 
         private void RaiseChanged()
         {
-            // Runs on the watcher's thread; the file handler still holds the lock while
-            // subscribers run.
+            // Runs on the watcher's thread, outside this watcher's lock.
             _changedEventHandler(this, EventArgs.Empty);
         }
     }
