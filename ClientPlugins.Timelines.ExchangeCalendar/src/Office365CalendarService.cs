@@ -50,9 +50,9 @@ public class Office365CalendarService
     {
         // Renews two minutes early so a token that is still valid now cannot lapse while the
         // request is in flight.
-        var tokenValidUntilTreshold = _globCredentials.ValidUntilUtc < DateTime.UtcNow.Add(TimeSpan.FromMinutes(2));
+        var tokenExpiresSoon = _globCredentials.ValidUntilUtc < DateTime.UtcNow.Add(TimeSpan.FromMinutes(2));
 
-        if (tokenValidUntilTreshold)
+        if (tokenExpiresSoon)
         {
             // With no serialized token cache there is nothing to refresh silently, so a full
             // sign-in is needed.
